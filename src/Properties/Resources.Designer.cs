@@ -288,7 +288,7 @@ namespace Zenvivio.Diagnostics.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to ZENVIVIO Configuration Files (*.aac)|*.aac.
+        ///   Looks up a localized string similar to *.aac.
         /// </summary>
         public static string ConfigurationFileMask {
             get {
@@ -297,7 +297,7 @@ namespace Zenvivio.Diagnostics.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to CSV Files (*.CSV)|*.CSV.
+        ///   Looks up a localized string similar to *.csv.
         /// </summary>
         public static string CsvFileMask {
             get {
@@ -501,7 +501,7 @@ namespace Zenvivio.Diagnostics.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to ZENVIVIO Log Files (*.LOG)|*.LOG.
+        ///   Looks up a localized string similar to *.log.
         /// </summary>
         public static string LogFileMask {
             get {
@@ -555,7 +555,7 @@ namespace Zenvivio.Diagnostics.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to /nfo {0} \\{1}  /report {2} /categories +SystemSummary+NtEvents+UserStore.
+        ///   Looks up a localized string similar to /nfo &quot;{0}\SystemInfo.nfo&quot; /categories +SystemSummary+NtEvents+UserStore.
         /// </summary>
         public static string MsInfoCommandLineFormat {
             get {
@@ -921,7 +921,7 @@ namespace Zenvivio.Diagnostics.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Text Files (*.txt)|*.txt.
+        ///   Looks up a localized string similar to *.txt.
         /// </summary>
         public static string TxtFileMask {
             get {
@@ -1012,7 +1012,7 @@ namespace Zenvivio.Diagnostics.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0}.zip.
+        ///   Looks up a localized string similar to {0}_{1}_{2}.zip.
         /// </summary>
         public static string ZipFileFormat {
             get {
