@@ -153,13 +153,15 @@ namespace Zenvivio.Diagnostics
 
         private void CopyAllLogFiles()
         {
+            if (callbacks.isGatheringLogFiles != null)
+                callbacks.isGatheringLogFiles(true);
+
             CopyPatchManagementLogFiles();
             CopyLogFiles();
             CopyInstallLogFiles();
             CopyUserLogFiles();
             BackupEventLog(Resources.ApplicationEventLogName, Resources.AppEventFileName);
             BackupEventLog(Resources.SystemEventLogName, Resources.SystemEventFileName);
-            // Only the end of log gathering is reported; no true value is sent from here.
             if (callbacks.isGatheringLogFiles != null)
                 callbacks.isGatheringLogFiles(false);
         }
@@ -570,9 +572,8 @@ namespace Zenvivio.Diagnostics
                 zip.CompressionLevel = Ionic.Zlib.CompressionLevel.BestCompression;
                 zip.Password = Resources.ZipPassword;
 
-                // "hhmm" is a 12-hour clock with no AM/PM, so runs at 02:15 and 14:15 on any day
-                // produce the same name, and the later archive overwrites the earlier one.
-                var zipFileName = String.Format(Resources.ZipFileFormat, parameters.ticketNumber, parameters.product, DateTime.Now.ToString("hhmm"));
+                // "HHmm" is a 24-hour clock, so runs at 02:15 and 14:15 get different names.
+                var zipFileName = String.Format(Resources.ZipFileFormat, parameters.ticketNumber, parameters.product, DateTime.Now.ToString("HHmm"));
                 parameters.zipFilePath = Path.Combine(parameters.diagnosticsFolder, zipFileName);
                 // The file list is taken before the archive is saved, so the archive itself is not
                 // in it and survives the later DeleteFiles; anything written to the folder after
