@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Xunit;
-using Zenvivio.Diagnostics;
 using Zenvivio.Diagnostics.Properties;
 
 // The runs share environment variables, the temp folder and the FTP port.
