@@ -423,14 +423,15 @@ namespace Zenvivio.Diagnostics
         }
 
         /// <summary>
-        /// A failed upload is only logged, and the caller still deletes the local archive
-        /// afterwards, so a failed send leaves no copy on disk.
+        /// A failed upload is only logged and returns false, so the caller keeps the local
+        /// archive.
         /// </summary>
-        private void FtpFile()
+        private bool FtpFile()
         {
             if (callbacks.isSendingFiles != null)
                 callbacks.isSendingFiles(true);
 
+            var sent = false;
             try
             {
                 FtpWebRequest request = (FtpWebRequest)WebRequest.Create(String.Format(Resources.FtpRequestFormat, Resources.FtpSite, Path.GetFileName(parameters.zipFilePath)));
@@ -452,6 +453,7 @@ namespace Zenvivio.Diagnostics
                 using (var response = (FtpWebResponse)request.GetResponse())
                 {
                 }
+                sent = true;
             }
             catch (Exception ex)
             {
@@ -462,6 +464,7 @@ namespace Zenvivio.Diagnostics
 
             if (callbacks.isSendingFiles != null)
                 callbacks.isSendingFiles(false);
+            return sent;
         }
 
         private void Initialize()
@@ -546,16 +549,15 @@ namespace Zenvivio.Diagnostics
         {
             ZipFiles();
 
-            // Without automatic sending the archive stays in the diagnostics folder at zipFilePath
-            // for the caller to use.
+            // Without automatic sending, or when the upload fails, the archive stays in the
+            // diagnostics folder at zipFilePath for the caller to use.
             if (parameters.automaticallySendFiles)
             {
                 if (callbacks.preSend != null)
                     callbacks.preSend();
 
-                FtpFile();
-
-                DeleteZipFile();
+                if (FtpFile())
+                    DeleteZipFile();
 
                 if (callbacks.postSend != null)
                     callbacks.postSend();

@@ -233,10 +233,11 @@ namespace Zenvivio.Diagnostics.Tests
         }
 
         [Fact]
-        public void FailedSendIsWarnedAndTheRunFinishes()
+        public void FailedSendIsWarnedAndKeepsTheArchive()
         {
-            Run(p => p.automaticallySendFiles = true);
+            var parameters = Run(p => p.automaticallySendFiles = true);
 
+            Assert.True(File.Exists(parameters.zipFilePath));
             Assert.IsType<System.Net.WebException>(Assert.Single(warnings));
             AssertInOrder("isSendingFiles True", "isSendingFiles False", "postSend", "finishDiagnostics");
         }
