@@ -401,9 +401,10 @@ namespace Zenvivio.Diagnostics
                 }
             }
 
-            // The patch-management folder is removed recursively after the per-file deletes; files
-            // in it are not in filesToSend because only top-level files were listed.
-            if (!string.IsNullOrEmpty(parameters.PatchManagementFolder))
+            // The patch-management folder, when it was created, is removed recursively after the
+            // per-file deletes; files in it are not in filesToSend because only top-level files
+            // were listed.
+            if (!string.IsNullOrEmpty(parameters.PatchManagementFolder) && Directory.Exists(parameters.PatchManagementFolder))
             {
                 Directory.Delete(parameters.PatchManagementFolder, true);
             }

@@ -131,7 +131,11 @@ namespace Zenvivio.Diagnostics.Tests
         {
             WriteTempFile("PM_Install_zenvivio-test.log", "patch install log");
 
-            var parameters = Run(p => p.includeLogFiles = true);
+            var parameters = Run(p =>
+            {
+                p.includeLogFiles = true;
+                p.PatchManagementFolder = Path.Combine(diagnosticsFolder, "PatchManagement");
+            });
 
             Assert.DoesNotContain("PM_Install_zenvivio-test.log", ReadArchive(parameters.zipFilePath).Keys);
             Assert.Contains("doneCopyingPatchManagementConfigurationFiles", events);
