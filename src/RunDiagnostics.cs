@@ -193,10 +193,11 @@ namespace Zenvivio.Diagnostics
             }
         }
 
-        public void CopyFiles(string path, string mask)
+        public void CopyFiles(string path, string mask, string subfolder = "")
         {
             // A missing source folder is skipped silently; a failure on one file is reported
-            // through logWarn and the remaining files are still copied.
+            // through logWarn and the remaining files are still copied. Files land in subfolder
+            // of the diagnostics folder, created as needed.
             if (Directory.Exists(path))
             {
                 var files = Directory.GetFiles(path, mask);
@@ -204,7 +205,8 @@ namespace Zenvivio.Diagnostics
                 {
                     try
                     {
-                        var copyToFile = Path.Combine(parameters.diagnosticsFolder, Path.GetFileName(fileName));
+                        var copyToFile = Path.Combine(parameters.diagnosticsFolder, subfolder, Path.GetFileName(fileName));
+                        Directory.CreateDirectory(Path.GetDirectoryName(copyToFile));
 
                         // Clearing attributes first lets the overwrite succeed when a previous
                         // copy is read-only.
@@ -226,10 +228,11 @@ namespace Zenvivio.Diagnostics
         {
             // Only the immediate subfolders are searched, one level deep; files directly in the
             // path are not included. GetDirectories throws if the path does not exist, unlike
-            // CopyFiles.
+            // CopyFiles. Each subfolder's files go to History\<subfolder>, so files of the same name
+            // neither overwrite each other nor the top-level configuration files.
             foreach (var dir in Directory.GetDirectories(path))
             {
-                CopyFiles(dir, mask);
+                CopyFiles(dir, mask, Path.Combine("History", Path.GetFileName(dir)));
             }
         }
 
@@ -408,6 +411,11 @@ namespace Zenvivio.Diagnostics
             {
                 Directory.Delete(parameters.PatchManagementFolder, true);
             }
+
+            // The history files, copied into the History folder, are removed the same way.
+            var historyFolder = Path.Combine(parameters.diagnosticsFolder, "History");
+            if (Directory.Exists(historyFolder))
+                Directory.Delete(historyFolder, true);
         }
 
         private void DeleteZipFile()

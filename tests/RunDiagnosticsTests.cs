@@ -77,16 +77,22 @@ namespace Zenvivio.Diagnostics.Tests
         public void HistoryFilesComeFromImmediateSubfoldersOnly()
         {
             Write(Path.Combine(userFolder, "settings.aac"), "settings");
-            Write(Path.Combine(userFolder, "History1", "first.aac"), "first");
+            Write(Path.Combine(userFolder, "History1", "settings.aac"), "first");
             Write(Path.Combine(userFolder, "History1", "notes.txt"), "notes");
             Write(Path.Combine(userFolder, "History1", "Deeper", "deeper.aac"), "deeper");
-            Write(Path.Combine(userFolder, "History2", "second.aac"), "second");
+            Write(Path.Combine(userFolder, "History2", "settings.aac"), "second");
 
-            var parameters = Run(p => p.includeHistoryFiles = true);
+            var parameters = Run(p =>
+            {
+                p.includeConfigurationFiles = true;
+                p.includeHistoryFiles = true;
+            });
 
             var archive = ReadArchive(parameters.zipFilePath);
-            Assert.Equal(new[] { "first.aac", "second.aac" }, archive.Keys.OrderBy(name => name));
-            Assert.Equal("second", archive["second.aac"]);
+            Assert.Equal(new[] { "History/History1/settings.aac", "History/History2/settings.aac", "settings.aac" }, archive.Keys.OrderBy(name => name));
+            Assert.Equal(new[] { "first", "second", "settings" }, archive.Keys.OrderBy(name => name).Select(name => archive[name]));
+            Assert.Equal(new[] { parameters.zipFilePath }, Directory.GetFileSystemEntries(diagnosticsFolder));
+            Assert.Empty(warnings);
             Assert.Contains("doneCopyingHistoryFiles", events);
         }
 
