@@ -136,6 +136,10 @@ namespace Zenvivio.Diagnostics
            }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default)
           .ContinueWith((o) =>
            {
+               // A step that failed is reported; the files gathered so far are still packed.
+               if (o.Exception != null && callbacks.logWarn != null)
+                   foreach (var ex in o.Exception.Flatten().InnerExceptions)
+                       callbacks.logWarn(ex);
                FinishDiagnostics();
            }, CancellationToken.None, TaskContinuationOptions.LongRunning | TaskContinuationOptions.AttachedToParent, TaskScheduler.Default);
         }
