@@ -411,7 +411,7 @@ namespace Zenvivio.Diagnostics
             // The patch-management folder, when it was created, is removed recursively after the
             // per-file deletes; files in it are not in filesToSend because only top-level files
             // were listed.
-            if (!string.IsNullOrEmpty(parameters.PatchManagementFolder) && Directory.Exists(parameters.PatchManagementFolder))
+            if (Directory.Exists(parameters.PatchManagementFolder))
             {
                 Directory.Delete(parameters.PatchManagementFolder, true);
             }
