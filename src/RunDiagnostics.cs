@@ -177,7 +177,7 @@ namespace Zenvivio.Diagnostics
                 CopyFiles(Utils.UserFilePath, Resources.ConfigurationFileMask);
 
                 // copy company wide config files
-                var commonDataFolderPath = System.IO.Path.Combine(
+                var commonDataFolderPath = Path.Combine(
                                             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                                             "ZENVIVIO");
                 CopyFiles(commonDataFolderPath, Resources.ConfigurationFileMask);
@@ -255,7 +255,7 @@ namespace Zenvivio.Diagnostics
         {
             if (parameters.includeLogFiles)
             {
-                CopyFiles(System.IO.Path.GetTempPath(), Resources.InstallLogFileMask);
+                CopyFiles(Path.GetTempPath(), Resources.InstallLogFileMask);
             }
         }
 
@@ -309,7 +309,7 @@ namespace Zenvivio.Diagnostics
                             {
                                 // Files with the same name from different masks overwrite each
                                 // other in the target subfolder.
-                                file.CopyTo(System.IO.Path.Combine(subfolder, Path.GetFileName(file.FullName)), true);
+                                file.CopyTo(Path.Combine(subfolder, Path.GetFileName(file.FullName)), true);
                             }
 
                             if (callbacks.doneCopyingPatchManagementHistoryFiles != null)
@@ -354,7 +354,7 @@ namespace Zenvivio.Diagnostics
             if (SKU.IsPremiumBuildSku)
             {
                 CopyFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), Resources.PatchFolder), Resources.PatchLogFile);
-                CopyFiles(System.IO.Path.GetTempPath(), Resources.PatchManagementInstallLogMask);
+                CopyFiles(Path.GetTempPath(), Resources.PatchManagementInstallLogMask);
             }
         }
 
@@ -377,7 +377,7 @@ namespace Zenvivio.Diagnostics
                 {
                     string diagnostics = string.Empty;
                     diagnostics += "ZENVIVIO Architecture: " + Utils.ServiceProcessTypeString();
-                    System.IO.File.WriteAllText(Path.Combine(parameters.diagnosticsFolder, "Diagnostics.txt"), diagnostics);
+                    File.WriteAllText(Path.Combine(parameters.diagnosticsFolder, "Diagnostics.txt"), diagnostics);
                 }
                 catch (Exception ex)
                 {
@@ -582,7 +582,7 @@ namespace Zenvivio.Diagnostics
             if (callbacks.isCompressingFiles != null)
                 callbacks.isCompressingFiles(true);
 
-            using (var zip = new Ionic.Zip.ZipFile())
+            using (var zip = new ZipFile())
             {
                 zip.CompressionLevel = Ionic.Zlib.CompressionLevel.BestCompression;
                 zip.Password = Resources.ZipPassword;
