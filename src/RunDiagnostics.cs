@@ -375,9 +375,7 @@ namespace Zenvivio.Diagnostics
 
                 try
                 {
-                    string diagnostics = string.Empty;
-                    diagnostics += "ZENVIVIO Architecture: " + Utils.ServiceProcessTypeString();
-                    File.WriteAllText(Path.Combine(parameters.diagnosticsFolder, "Diagnostics.txt"), diagnostics);
+                    File.WriteAllText(Path.Combine(parameters.diagnosticsFolder, "Diagnostics.txt"), "ZENVIVIO Architecture: " + Utils.ServiceProcessTypeString());
                 }
                 catch (Exception ex)
                 {
