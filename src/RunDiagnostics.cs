@@ -290,18 +290,18 @@ namespace Zenvivio.Diagnostics
 
                         if (parameters.includeConfigurationFiles)
                         {
-                            files.AddRange(dir.EnumerateFiles(Resources.ConfigurationFileMask).ToList());
+                            files.AddRange(dir.EnumerateFiles(Resources.ConfigurationFileMask));
                         }
 
                         if (parameters.includeLogFiles)
                         {
-                            files.AddRange(dir.EnumerateFiles(Resources.CsvFileMask).ToList());
-                            files.AddRange(dir.EnumerateFiles(Resources.TxtFileMask).ToList());
+                            files.AddRange(dir.EnumerateFiles(Resources.CsvFileMask));
+                            files.AddRange(dir.EnumerateFiles(Resources.TxtFileMask));
                         }
 
                         // The history callback fires once per subfolder that had files, so it may
                         // fire several times or not at all in this branch.
-                        if (0 < files.Count())
+                        if (files.Count > 0)
                         {
                             var subfolder = Path.Combine(parameters.PatchManagementFolder, Path.GetFileName(folder));
                             Directory.CreateDirectory(subfolder);
