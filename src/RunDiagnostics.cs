@@ -134,11 +134,11 @@ namespace Zenvivio.Diagnostics
                    () => CopyAllLogFiles(),
                    () => RunMsInfoTool());
            }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default)
-          .ContinueWith((o) =>
+          .ContinueWith((task) =>
            {
                // A step that failed is reported; the files gathered so far are still packed.
-               if (o.Exception != null && callbacks.logWarn != null)
-                   foreach (var ex in o.Exception.Flatten().InnerExceptions)
+               if (task.Exception != null && callbacks.logWarn != null)
+                   foreach (var ex in task.Exception.Flatten().InnerExceptions)
                        callbacks.logWarn(ex);
                FinishDiagnostics();
            }, CancellationToken.None, TaskContinuationOptions.LongRunning | TaskContinuationOptions.AttachedToParent, TaskScheduler.Default);
