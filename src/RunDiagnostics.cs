@@ -461,7 +461,7 @@ namespace Zenvivio.Diagnostics
                 }
 
                 // Getting the response completes the STOR command; the body is not needed.
-                using (var response = (FtpWebResponse)request.GetResponse())
+                using (request.GetResponse())
                 {
                 }
                 sent = true;
