@@ -1,6 +1,7 @@
 using Ionic.Zip;
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -102,7 +103,7 @@ namespace Zenvivio.Diagnostics
 
         private RunDiagnosticsParameters parameters;
 
-        public System.Collections.Generic.IEnumerable<string> filesToSend;
+        public IEnumerable<string> filesToSend;
 
         public RunDiagnostics(RunDiagnosticsCallbacks callbacks)
         {
@@ -286,7 +287,7 @@ namespace Zenvivio.Diagnostics
                     foreach (var folder in subfolders)
                     {
                         var dir = new DirectoryInfo(folder);
-                        var files = new System.Collections.Generic.List<FileInfo>();
+                        var files = new List<FileInfo>();
 
                         if (parameters.includeConfigurationFiles)
                         {
